@@ -1,0 +1,8 @@
+namespace MagicPacketServer.Core.KeepAwake;
+
+public interface IKeepAwakeService
+{
+    void Activate(int? durationSeconds);
+    void Cancel();
+    KeepAwakeStatus GetStatus();
+}

@@ -1,0 +1,6 @@
+namespace MagicPacketServer.Core.Stats;
+
+public interface ISystemStatsProvider
+{
+    ControlInfoSnapshot GetInfo();
+}

@@ -1,0 +1,5 @@
+using MagicPacketServer.Core.Security;
+
+namespace MagicPacketService.Worker.Models;
+
+public record StatusResponse(bool Status);
