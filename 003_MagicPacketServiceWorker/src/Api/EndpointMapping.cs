@@ -136,7 +136,7 @@ public static class EndpointMapping
 
     private static async Task<int> ReadTimeoutAsync(HttpRequest request)
     {
-        if (request.ContentLength is 0)
+        if (request.ContentLength is null or 0)
             return 0;
 
         try
