@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Runtime.Versioning;
 using System.Windows;
 using System.Windows.Forms;
+using System.Windows.Interop;
 using MagicPacketServer.Resources;
 using MagicPacketServer.Services;
 
@@ -35,6 +36,8 @@ public partial class App : System.Windows.Application
         }
 
         _mainWindow = new MainWindow();
+        // Its handle, so that the logs window can be owned by it before it was ever shown (autostart).
+        new WindowInteropHelper(_mainWindow).EnsureHandle();
         _mainWindow.Closing += (_, args) =>
         {
             args.Cancel = true;
