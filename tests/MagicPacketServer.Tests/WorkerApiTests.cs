@@ -35,6 +35,8 @@ public sealed class WorkerApiTests : IClassFixture<WebApplicationFactory<Program
             await AssertOk(await _client.PostAsync("/control/" + action, null));
             await AssertOk(await _client.PostAsJsonAsync("/control/" + action, new { timeout = 3 }));
         }
+
+        await AssertBadBody("/control/shutdown", """{"timeout":"soon"}""");
     }
 
     [Fact]
@@ -59,6 +61,9 @@ public sealed class WorkerApiTests : IClassFixture<WebApplicationFactory<Program
             info.GetProperty("battery").GetRawText());
 
         await AssertOk(await _client.PostAsync("/control/keepawake/cancel", null));
+        Assert.False((await GetInfoAsync()).GetProperty("keepAwake").GetProperty("active").GetBoolean());
+
+        await AssertBadBody("/control/keepawake", """{"duration":""");
         Assert.False((await GetInfoAsync()).GetProperty("keepAwake").GetProperty("active").GetBoolean());
 
         await AssertOk(await _client.PostAsync("/control/keepawake", null));
@@ -94,6 +99,9 @@ public sealed class WorkerApiTests : IClassFixture<WebApplicationFactory<Program
 
             ApiAuthConfigStore.Save(ApiAuthConfigExtensions.Disabled().Cleared());
             Assert.Equal(HttpStatusCode.OK, (await _client.GetAsync("/control/info")).StatusCode);
+
+            File.WriteAllText(ApiAuthConfigStore.FilePath, "{");
+            Assert.Equal(HttpStatusCode.InternalServerError, (await _client.GetAsync("/control/info")).StatusCode);
         }
         finally
         {
@@ -117,6 +125,13 @@ public sealed class WorkerApiTests : IClassFixture<WebApplicationFactory<Program
 
     private async Task<JsonElement> GetInfoAsync()
         => (await _client.GetFromJsonAsync<JsonElement>("/control/info"));
+
+    private async Task AssertBadBody(string route, string body)
+    {
+        var response = await _client.PostAsync(route, new StringContent(body, null, "application/json"));
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Equal("""{"ok":false,"error":"Invalid request body."}""", await response.Content.ReadAsStringAsync());
+    }
 
     private static async Task AssertOk(HttpResponseMessage response)
     {

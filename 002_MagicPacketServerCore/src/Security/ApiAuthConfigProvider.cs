@@ -29,9 +29,11 @@ public sealed class ApiAuthConfigProvider
                         _current = ApiAuthConfigStore.Load();
                         _loadedWriteTimeUtc = writeTimeUtc;
                     }
-                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+                    catch (Exception ex) when (_current.IsProtectionActive
+                                               && ex is IOException or UnauthorizedAccessException or JsonException)
                     {
-                        // Keep the last configuration read; the next request tries again.
+                        // Keep the last password read; the next request tries again. With none kept (the
+                        // first read, or no password before), the error fails the request instead of passing it.
                     }
                 }
 

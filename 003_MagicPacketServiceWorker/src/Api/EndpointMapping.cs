@@ -48,6 +48,10 @@ public static class EndpointMapping
                 logger.LogInformation("keepawake activate duration={Duration}", duration);
                 return Results.Json(new StatusResponse(true));
             }
+            catch (BadHttpRequestException ex)
+            {
+                return ControlError(ex.Message, 400);
+            }
             catch (PowerOperationException ex)
             {
                 logger.LogWarning(ex, "keepawake activate failed");
@@ -90,9 +94,11 @@ public static class EndpointMapping
             ILoggerFactory loggerFactory) =>
         {
             var timeout = await ReadTimeoutAsync(request);
+            if (timeout is null)
+                return ControlError("Invalid request body.", 400);
 
             var logger = loggerFactory.CreateLogger("ControlEndpoints");
-            DelayedPowerDispatcher.Dispatch(timeout, action, executor, logger);
+            DelayedPowerDispatcher.Dispatch(timeout.Value, action, executor, logger);
             return Results.Json(new StatusResponse(true));
         });
     }
@@ -128,13 +134,13 @@ public static class EndpointMapping
             var body = await request.ReadFromJsonAsync<KeepAwakeRequest>();
             return body?.Duration;
         }
-        catch (System.Text.Json.JsonException)
+        catch (System.Text.Json.JsonException ex)
         {
-            return null;
+            throw new BadHttpRequestException("Invalid request body.", ex);
         }
     }
 
-    private static async Task<int> ReadTimeoutAsync(HttpRequest request)
+    private static async Task<int?> ReadTimeoutAsync(HttpRequest request)
     {
         if (request.ContentLength is null or 0)
             return 0;
@@ -146,7 +152,7 @@ public static class EndpointMapping
         }
         catch (System.Text.Json.JsonException)
         {
-            return 0;
+            return null;
         }
     }
 }
