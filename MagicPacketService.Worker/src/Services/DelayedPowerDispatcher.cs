@@ -8,7 +8,7 @@ namespace MagicPacketService.Worker.Services;
 /// </summary>
 public static class DelayedPowerDispatcher
 {
-    /// <summary>A-10: the longest timeout, in seconds.</summary>
+    /// <summary>The longest timeout, in seconds.</summary>
     public const int MaxTimeoutSeconds = 86400;
 
     /// <summary>
