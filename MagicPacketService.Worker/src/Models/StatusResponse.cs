@@ -1,5 +1,3 @@
-using MagicPacketServer.Core.Security;
-
 namespace MagicPacketService.Worker.Models;
 
 public record StatusResponse(bool Status);
