@@ -124,7 +124,7 @@ public static class ServiceInstaller
       {
         if (!silent)
         {
-          Console.WriteLine("Service 'MagicPacketService' is already running.");
+          Console.WriteLine($"Service '{ServiceName}' is already running.");
         }
 
         return true;
@@ -135,7 +135,7 @@ public static class ServiceInstaller
         controller.WaitForStatus(ServiceControllerStatus.Running, OperationTimeout);
         if (!silent)
         {
-          Console.WriteLine("Service 'MagicPacketService' started.");
+          Console.WriteLine($"Service '{ServiceName}' started.");
         }
 
         return controller.Status == ServiceControllerStatus.Running;
@@ -146,14 +146,14 @@ public static class ServiceInstaller
 
       if (!silent)
       {
-        Console.WriteLine("Service 'MagicPacketService' started.");
+        Console.WriteLine($"Service '{ServiceName}' started.");
       }
 
       return controller.Status == ServiceControllerStatus.Running;
     }
     catch (InvalidOperationException ex)
     {
-      Console.Error.WriteLine("Service 'MagicPacketService' not found: " + ex.Message);
+      Console.Error.WriteLine($"Service '{ServiceName}' not found: " + ex.Message);
       return false;
     }
     catch (Win32Exception ex)
@@ -179,7 +179,7 @@ public static class ServiceInstaller
       {
         if (!silent)
         {
-          Console.WriteLine("Service 'MagicPacketService' is already stopped.");
+          Console.WriteLine($"Service '{ServiceName}' is already stopped.");
         }
 
         return true;
@@ -190,7 +190,7 @@ public static class ServiceInstaller
         controller.WaitForStatus(ServiceControllerStatus.Stopped, OperationTimeout);
         if (!silent)
         {
-          Console.WriteLine("Service 'MagicPacketService' stopped.");
+          Console.WriteLine($"Service '{ServiceName}' stopped.");
         }
 
         return true;
@@ -201,14 +201,14 @@ public static class ServiceInstaller
 
       if (!silent)
       {
-        Console.WriteLine("Service 'MagicPacketService' stopped.");
+        Console.WriteLine($"Service '{ServiceName}' stopped.");
       }
 
       return true;
     }
     catch (InvalidOperationException ex)
     {
-      Console.Error.WriteLine("Service 'MagicPacketService' not found: " + ex.Message);
+      Console.Error.WriteLine($"Service '{ServiceName}' not found: " + ex.Message);
       return false;
     }
     catch (Win32Exception ex)
