@@ -56,7 +56,7 @@ public partial class MainWindow : Window
 
         if (workerPath is null)
         {
-            WorkerPathHintText.Text = string.Format(Strings.MainHint_WorkerNotFoundFormat, "MagicPacketService.Worker.exe");
+            WorkerPathHintText.Text = string.Format(Strings.MainHint_WorkerNotFoundFormat, WorkerPathResolver.WorkerFileName);
             WorkerPathHintText.Visibility = Visibility.Visible;
         }
         else
@@ -219,8 +219,7 @@ public partial class MainWindow : Window
         try
         {
             var (hash, salt) = PasswordHasher.HashPassword(dialog.Password);
-            var cleared = new ApiAuthConfig().WithPassword(hash, salt);
-            ApiAuthConfigStore.Save(cleared);
+            ApiAuthConfigStore.Save(new ApiAuthConfig().WithPassword(hash, salt));
             return true;
         }
         catch (Exception ex)
