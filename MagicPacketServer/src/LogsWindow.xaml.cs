@@ -25,7 +25,6 @@ public partial class LogsWindow : Window
 {
     private readonly ObservableCollection<LogLineViewModel> _lines = new();
     private readonly System.Windows.Threading.DispatcherTimer _refreshTimer;
-    private bool _scrollToEndOnNextLoad;
 
     public LogsWindow()
     {
@@ -59,7 +58,6 @@ public partial class LogsWindow : Window
 
     private void LoadLogs(bool scrollToEnd)
     {
-        _scrollToEndOnNextLoad = scrollToEnd;
         var path = WorkerLogReader.GetLatestLogFilePath();
         var result = WorkerLogReader.ReadTail(250);
 
@@ -91,7 +89,7 @@ public partial class LogsWindow : Window
         EmptyStateText.Visibility = hasLines ? Visibility.Collapsed : Visibility.Visible;
         LogScrollViewer.Visibility = hasLines ? Visibility.Visible : Visibility.Collapsed;
 
-        if (_scrollToEndOnNextLoad && hasLines)
+        if (scrollToEnd && hasLines)
         {
             Dispatcher.BeginInvoke(new Action(LogScrollViewer.ScrollToEnd), System.Windows.Threading.DispatcherPriority.Loaded);
         }
